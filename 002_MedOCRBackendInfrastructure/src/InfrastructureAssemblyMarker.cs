@@ -1,0 +1,6 @@
+namespace MedOCRBackend.Infrastructure;
+
+public class InfrastructureAssemblyMarker
+{
+
+}
