@@ -41,3 +41,21 @@ public class ImportInventoryRequestDto
     public string Mode { get; set; } = "upsert"; // "insert", "update", "upsert"
     public string StockStrategy { get; set; } = "add"; // "replace" or "add"
 }
+
+public class ImportInventoryResultDto
+{
+    public int TotalProcessed { get; set; }
+    public int CreatedCount { get; set; }
+    public int UpdatedCount { get; set; }
+    public int FailedCount { get; set; }
+    public List<string> Errors { get; set; } = new();
+    public List<ProductDto> ImportedProducts { get; set; } = new();
+}
+
+public class PagedResult<T>
+{
+    public List<T> Items { get; set; } = new();
+    public int TotalCount { get; set; }
+    public int PageNumber { get; set; }
+    public int PageSize { get; set; }
+}

@@ -45,3 +45,15 @@ public class UpdateRetailerDto
 
     public bool IsActive { get; set; } = true;
 }
+
+public class RetailerDto
+{
+    public Guid Id { get; set; }
+    public string Name { get; set; } = string.Empty;
+    public string? PhoneNumber { get; set; }
+    public string? Address { get; set; }
+    public string? Email { get; set; }
+    public string? Gstin { get; set; }
+    public bool IsActive { get; set; }
+    public DateTime CreatedAt { get; set; }
+}

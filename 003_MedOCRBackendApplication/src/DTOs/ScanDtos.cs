@@ -153,3 +153,12 @@ public class UpdateQuantityDto
 {
     public double Quantity { get; set; } = 1.0;
 }
+
+public class UpdateScanPayloadDto
+{
+    public string? BatchNo { get; set; }
+    public string? MfgDate { get; set; }
+    public string? ExpDate { get; set; }
+    public decimal? ScannedMrp { get; set; }
+    public double? Quantity { get; set; }
+}

@@ -348,7 +348,7 @@ namespace MedOCRBackend.Application.Services
         public async Task<MatchResultDto> MatchProductAsync(ScanPayloadDto payload)
         {
             var matchedProducts = new List<Domain.Entities.Product>();
-            MatchType matchType = MatchType.NoMatch;
+            MatchType matchType = MatchType.NO_MATCH;
 
             string batchRaw = payload.BatchNo?.Trim() ?? string.Empty;
             string batchNorm = NormalizeBatch(batchRaw);
@@ -367,7 +367,7 @@ namespace MedOCRBackend.Application.Services
 
                 if (matchedProducts.Any())
                 {
-                    matchType = MatchType.ExactBatch;
+                    matchType = MatchType.EXACT_BATCH;
                     Console.WriteLine($"✅ [MATCH SUCCESS] EXACT_BATCH Match Found! ({matchedProducts.Count} product(s))");
                 }
             }
@@ -387,7 +387,7 @@ namespace MedOCRBackend.Application.Services
                 if (normMatches.Any())
                 {
                     matchedProducts = normMatches;
-                    matchType = MatchType.ExactBatch;
+                    matchType = MatchType.EXACT_BATCH;
                     Console.WriteLine($"✅ [MATCH SUCCESS] EXACT_BATCH Substring Match Found! ({matchedProducts.Count} product(s))");
                 }
             }
@@ -414,7 +414,7 @@ namespace MedOCRBackend.Application.Services
                 if (fuzzyMatches.Any())
                 {
                     matchedProducts = fuzzyMatches;
-                    matchType = MatchType.ExactBatch;
+                    matchType = MatchType.EXACT_BATCH;
                     Console.WriteLine($"✅ [MATCH SUCCESS] OCR Canonical Match Found! ({matchedProducts.Count} product(s))");
                 }
                 // Step 4: Edit distance fuzzy match (1 error allowed)
@@ -432,7 +432,7 @@ namespace MedOCRBackend.Application.Services
                     if (levenshteinMatches.Any())
                     {
                         matchedProducts = levenshteinMatches;
-                        matchType = MatchType.ExactBatch;
+                        matchType = MatchType.EXACT_BATCH;
                         Console.WriteLine($"✅ [MATCH SUCCESS] Fuzzy Levenshtein Match Found! ({matchedProducts.Count} product(s))");
                     }
                 }
@@ -508,7 +508,7 @@ namespace MedOCRBackend.Application.Services
                 if (consecutiveFuzzyMatches.Any())
                 {
                     matchedProducts = consecutiveFuzzyMatches;
-                    matchType = MatchType.ExactBatch;
+                    matchType = MatchType.EXACT_BATCH;
                     Console.WriteLine($"✅ [MATCH SUCCESS] Consecutive Substring Match Found! ({matchedProducts.Count} product(s))");
                 }
             }
@@ -619,7 +619,7 @@ namespace MedOCRBackend.Application.Services
                 InvoiceNo = string.Empty,
                 Quantity = payload.Quantity > 0 ? payload.Quantity : 1.0,
                 TotalAmount = (product?.Mrp ?? payload.ScannedMrp ?? 0) * (decimal)(payload.Quantity > 0 ? payload.Quantity : 1.0),
-                MatchType = matchedProductDtos.Any() ? parsedMatchType : MatchType.NoMatch,
+                MatchType = matchedProductDtos.Any() ? parsedMatchType : MatchType.NO_MATCH,
                 ScannedAt = DateTime.UtcNow,
                 ScannedByUserId = payload.ScannedByUserId,
                 RetailerId = payload.RetailerId
@@ -684,7 +684,7 @@ namespace MedOCRBackend.Application.Services
         {
             List<ProductDto> matchedProductDtos = new();
             ProductDto? product = null;
-            MatchType resolvedMatchType = MatchType.NoMatch;
+            MatchType resolvedMatchType = MatchType.NO_MATCH;
 
             // Guid.Empty is treated as no selection, which produces an unlinked NoMatch log.
             if (selectedProductId.HasValue && selectedProductId.Value != Guid.Empty)
@@ -699,22 +699,22 @@ namespace MedOCRBackend.Application.Services
                     var normScan = NormalizeBatch(payload.BatchNo);
                     if (!string.IsNullOrEmpty(normScan) && NormalizeBatch(p.BatchNo) == normScan)
                     {
-                        resolvedMatchType = MatchType.ExactBatch;
+                        resolvedMatchType = MatchType.EXACT_BATCH;
                     }
                     else if (NormalizeOcrDate(payload.MfgDate) == NormalizeOcrDate(p.MfgDate) &&
                              NormalizeOcrDate(payload.ExpDate) == NormalizeOcrDate(p.ExpDate))
                     {
-                        resolvedMatchType = MatchType.DateWithNoBatch;
+                        resolvedMatchType = MatchType.DATE_MATCH;
                     }
                     else if (payload.ScannedMrp.HasValue && p.Mrp == payload.ScannedMrp.Value)
                     {
-                        resolvedMatchType = MatchType.MrpWithNoBatch;
+                        resolvedMatchType = MatchType.MRP_MATCH;
                     }
                     else
                     {
                         // A product the user chose is recorded as ExactBatch even when nothing on
                         // the label agrees.
-                        resolvedMatchType = MatchType.ExactBatch; // Confirmed by user selection
+                        resolvedMatchType = MatchType.EXACT_BATCH; // Confirmed by user selection
                     }
                 }
             }
@@ -838,16 +838,16 @@ namespace MedOCRBackend.Application.Services
             // Re-evaluate match types dynamically
             if (NormalizeBatch(product.BatchNo) == NormalizeBatch(scanLog.BatchNo) || product.BatchNo.Equals(scanLog.BatchNo, StringComparison.OrdinalIgnoreCase))
             {
-                scanLog.MatchType = MatchType.ExactBatch;
+                scanLog.MatchType = MatchType.EXACT_BATCH;
             }
             else if (NormalizeOcrDate(product.MfgDate) == NormalizeOcrDate(scanLog.MfgDate) &&
                      NormalizeOcrDate(product.ExpDate) == NormalizeOcrDate(scanLog.ExpDate))
             {
-                scanLog.MatchType = MatchType.DateWithNoBatch;
+                scanLog.MatchType = MatchType.DATE_MATCH;
             }
             else
             {
-                scanLog.MatchType = MatchType.ExactBatch; // Manually selected by pharmacist
+                scanLog.MatchType = MatchType.EXACT_BATCH; // Manually selected by pharmacist
             }
 
             // The stock change and the log update are saved together in one SaveChanges.
@@ -937,10 +937,10 @@ namespace MedOCRBackend.Application.Services
                     (l.Retailer != null && l.Retailer.Name.ToLower().Contains(searchLower)) ||
                     (l.ScannedByUsername != null && l.ScannedByUsername.ToLower().Contains(searchLower)) ||
                     (l.ScannedByUser != null && (l.ScannedByUser.Username.ToLower().Contains(searchLower) || l.ScannedByUser.FullName.ToLower().Contains(searchLower))) ||
-                    (checkExact && l.MatchType == MatchType.ExactBatch) ||
-                    (checkDate && l.MatchType == MatchType.DateWithNoBatch) ||
-                    (checkMrp && l.MatchType == MatchType.MrpWithNoBatch) ||
-                    (checkNo && l.MatchType == MatchType.NoMatch)
+                    (checkExact && l.MatchType == MatchType.EXACT_BATCH) ||
+                    (checkDate && l.MatchType == MatchType.DATE_MATCH) ||
+                    (checkMrp && l.MatchType == MatchType.MRP_MATCH) ||
+                    (checkNo && l.MatchType == MatchType.NO_MATCH)
                 );
             }
 
@@ -1058,10 +1058,10 @@ namespace MedOCRBackend.Application.Services
                     (l.Retailer != null && l.Retailer.Name.ToLower().Contains(searchLower)) ||
                     (l.ScannedByUsername != null && l.ScannedByUsername.ToLower().Contains(searchLower)) ||
                     (l.ScannedByUser != null && (l.ScannedByUser.Username.ToLower().Contains(searchLower) || l.ScannedByUser.FullName.ToLower().Contains(searchLower))) ||
-                    (checkExact && l.MatchType == MatchType.ExactBatch) ||
-                    (checkDate && l.MatchType == MatchType.DateWithNoBatch) ||
-                    (checkMrp && l.MatchType == MatchType.MrpWithNoBatch) ||
-                    (checkNo && l.MatchType == MatchType.NoMatch)
+                    (checkExact && l.MatchType == MatchType.EXACT_BATCH) ||
+                    (checkDate && l.MatchType == MatchType.DATE_MATCH) ||
+                    (checkMrp && l.MatchType == MatchType.MRP_MATCH) ||
+                    (checkNo && l.MatchType == MatchType.NO_MATCH)
                 );
             }
 
@@ -1193,7 +1193,7 @@ namespace MedOCRBackend.Application.Services
             scanLog.TotalAmount = (product?.Mrp ?? scanLog.ScannedMrp ?? 0) * (decimal)scanLog.Quantity;
 
             Enum.TryParse<MatchType>(matchRes.MatchType, true, out var parsedMatchType);
-            scanLog.MatchType = matchedProductDtos.Any() ? parsedMatchType : MatchType.NoMatch;
+            scanLog.MatchType = matchedProductDtos.Any() ? parsedMatchType : MatchType.NO_MATCH;
 
             await _db.SaveChangesAsync();
 
