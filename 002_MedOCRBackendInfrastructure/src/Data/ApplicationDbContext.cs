@@ -35,5 +35,7 @@ public class ApplicationDbContext : DbContext, IApplicationDbContext
             product.Ignore(p => p.ModifiedAt);
             product.Property(p => p.UpdatedAt).HasColumnName("ModifiedAt");
         });
+        // A soft-deleted retailer stays in the table but is hidden from every query.
+        modelBuilder.Entity<Retailer>().HasQueryFilter(r => r.DeletedAt == null);
     }
 }
