@@ -1,5 +1,6 @@
 using System.Text;
 using MedOCRBackend.Application;
+using MedOCRBackend.Application.Hubs;
 using MedOCRBackend.Infrastructure;
 using MedOCRBackend.Infrastructure.Data;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
@@ -23,6 +24,19 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
             ValidAudience = jwt["Audience"],
             IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(jwt["Key"]!))
         };
+        // WebSocket clients of the scan hub cannot send headers, so they pass the token in the
+        // access_token query string.
+        options.Events = new JwtBearerEvents
+        {
+            OnMessageReceived = context =>
+            {
+                if (context.HttpContext.Request.Path.StartsWithSegments("/hubs/scan"))
+                {
+                    context.Token = context.Request.Query["access_token"];
+                }
+                return Task.CompletedTask;
+            }
+        };
     });
 builder.Services.AddAuthorization();
 
@@ -36,6 +50,7 @@ using (var scope = app.Services.CreateScope())
 app.UseAuthentication();
 app.UseAuthorization();
 app.MapControllers();
+app.MapHub<ScanHub>("/hubs/scan");
 
 app.Run();
 

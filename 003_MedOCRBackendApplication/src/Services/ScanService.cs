@@ -200,14 +200,15 @@ namespace MedOCRBackend.Application.Services
             {
                 if (extractedYear == null)
                 {
-                    // Year detection: a 4-digit value in 2000–2100, or a 2-digit value above 12.
+                    // Year detection: a 4-digit value in 2000–2100, or, when no part has 4 digits, a
+                    // 2-digit value above 12 (so the day of "31/12/2026" is not taken as a year).
                     // Values 01–12 are left for the month check, so "04/26" gives 04/2026.
                     if (part.Length == 4 && int.TryParse(part, out int yFull) && yFull >= 2000 && yFull <= 2100)
                     {
                         extractedYear = part;
                         continue;
                     }
-                    else if (part.Length == 2 && int.TryParse(part, out int yShort) && yShort > 12 && yShort <= 99)
+                    else if (part.Length == 2 && int.TryParse(part, out int yShort) && yShort > 12 && yShort <= 99 && !parts.Any(p => p.Length == 4))
                     {
                         extractedYear = "20" + part;
                         continue;
@@ -875,7 +876,9 @@ namespace MedOCRBackend.Application.Services
                 MatchedProducts = new List<ProductDto> { productDto },
                 ScannedByUserId = scanLog.ScannedByUserId,
                 ScannedByUsername = resolvedUsername,
-                UserName = resolvedUsername
+                UserName = resolvedUsername,
+                Quantity = scanLog.Quantity,
+                TotalAmount = scanLog.TotalAmount
             };
 
             PopulateAlertStatus(alertDto);
