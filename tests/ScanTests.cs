@@ -21,14 +21,14 @@ public class ScanTests
     private static async Task<MatchResultDto> Match(HttpClient admin, object payload) =>
         (await (await admin.PostAsJsonAsync("/api/scans/match", payload)).Content.ReadFromJsonAsync<MatchResultDto>())!;
 
-    private static async Task<string> Login(TestApp app, HttpClient admin, string username)
+    internal static async Task<string> Login(TestApp app, HttpClient admin, string username)
     {
         await admin.PostAsJsonAsync("/api/auth/staff", new { username, email = $"{username}@shop.com", password = "pw" });
         return await TestApp.TokenOf(await app.CreateClient().PostAsJsonAsync("/api/auth/login", new { email = $"{username}@shop.com", password = "pw" }));
     }
 
     /// <summary>A SignalR client over the test server, with the token in access_token as browsers send it.</summary>
-    private static HubConnection Hub(TestApp app, string query) =>
+    internal static HubConnection Hub(TestApp app, string query) =>
         new HubConnectionBuilder()
             .WithUrl($"http://localhost/hubs/scan?{query}", options =>
             {
@@ -37,7 +37,7 @@ public class ScanTests
             })
             .Build();
 
-    private static async Task<(HubConnection Desktop, HubConnection Phone, Channel Alerts)> ConnectAsync(TestApp app, string token)
+    internal static async Task<(HubConnection Desktop, HubConnection Phone, Channel Alerts)> ConnectAsync(TestApp app, string token)
     {
         var desktop = Hub(app, $"clientType=desktop&access_token={token}");
         var alerts = new Channel();

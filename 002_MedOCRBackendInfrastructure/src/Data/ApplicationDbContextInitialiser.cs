@@ -72,13 +72,45 @@ public class ApplicationDbContextInitialiser
     /// </summary>
     private async Task ApplyPostgresSchemaAsync()
     {
+        // Add Users table if not exists
+        try
+        {
+            // Users is created first, because the ScanLogs batch below backfills
+            // ScannedByUsername from it.
+            await _context.Database.ExecuteSqlRawAsync(@"
+                CREATE TABLE IF NOT EXISTS ""Users"" (
+                    ""Id"" uuid PRIMARY KEY,
+                    ""Username"" text NOT NULL,
+                    ""Email"" text NOT NULL,
+                    ""PasswordHash"" text NOT NULL,
+                    ""FullName"" text NOT NULL,
+                    ""Role"" text NOT NULL,
+                    ""CreatedAt"" timestamp with time zone NOT NULL,
+                    ""CreatedBy"" uuid,
+                    ""ModifiedAt"" timestamp with time zone,
+                    ""ModifiedBy"" uuid,
+                    ""DeletedAt"" timestamp with time zone,
+                    ""DeletedBy"" uuid
+                );
+                ALTER TABLE ""Users"" ADD COLUMN IF NOT EXISTS ""CreatedBy"" uuid;
+                ALTER TABLE ""Users"" ADD COLUMN IF NOT EXISTS ""ModifiedAt"" timestamp with time zone;
+                ALTER TABLE ""Users"" ADD COLUMN IF NOT EXISTS ""ModifiedBy"" uuid;
+                ALTER TABLE ""Users"" ADD COLUMN IF NOT EXISTS ""DeletedAt"" timestamp with time zone;
+                ALTER TABLE ""Users"" ADD COLUMN IF NOT EXISTS ""DeletedBy"" uuid;
+                ALTER TABLE ""Users"" ADD COLUMN IF NOT EXISTS ""IsExpired"" boolean NOT NULL DEFAULT FALSE;
+            ");
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "Error ensuring Users table: {Message}", ex.Message);
+        }
+
         // Add missing columns to ScanLogs table if they do not exist
         try
         {
-            // The whole Postgres batch runs as one command, so an error in any statement, such as
-            // a missing Users table for the backfill UPDATE, ends the batch there. The statements
-            // after it are then skipped until the next startup, and the failure only shows up as a
-            // warning.
+            // The whole Postgres batch runs as one command, so an error in any statement ends the
+            // batch there. The statements after it are then skipped until the next startup, and
+            // the failure only shows up as a warning.
             await _context.Database.ExecuteSqlRawAsync(@"
                 ALTER TABLE ""ScanLogs"" ADD COLUMN IF NOT EXISTS ""ProductName"" text;
                 ALTER TABLE ""ScanLogs"" ADD COLUMN IF NOT EXISTS ""Brand"" text;
@@ -173,40 +205,6 @@ public class ApplicationDbContextInitialiser
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Error ensuring ScanLogs/Products/Retailers/AutoInputConfigs columns: {Message}", ex.Message);
-        }
-
-        // Add Users table if not exists
-        try
-        {
-            // Users is created after the first batch has already referenced it in the
-            // ScannedByUsername backfill. On a database where EnsureCreatedAsync did not create
-            // Users, that backfill fails on the first startup and only succeeds on a later one.
-            await _context.Database.ExecuteSqlRawAsync(@"
-                CREATE TABLE IF NOT EXISTS ""Users"" (
-                    ""Id"" uuid PRIMARY KEY,
-                    ""Username"" text NOT NULL,
-                    ""Email"" text NOT NULL,
-                    ""PasswordHash"" text NOT NULL,
-                    ""FullName"" text NOT NULL,
-                    ""Role"" text NOT NULL,
-                    ""CreatedAt"" timestamp with time zone NOT NULL,
-                    ""CreatedBy"" uuid,
-                    ""ModifiedAt"" timestamp with time zone,
-                    ""ModifiedBy"" uuid,
-                    ""DeletedAt"" timestamp with time zone,
-                    ""DeletedBy"" uuid
-                );
-                ALTER TABLE ""Users"" ADD COLUMN IF NOT EXISTS ""CreatedBy"" uuid;
-                ALTER TABLE ""Users"" ADD COLUMN IF NOT EXISTS ""ModifiedAt"" timestamp with time zone;
-                ALTER TABLE ""Users"" ADD COLUMN IF NOT EXISTS ""ModifiedBy"" uuid;
-                ALTER TABLE ""Users"" ADD COLUMN IF NOT EXISTS ""DeletedAt"" timestamp with time zone;
-                ALTER TABLE ""Users"" ADD COLUMN IF NOT EXISTS ""DeletedBy"" uuid;
-                ALTER TABLE ""Users"" ADD COLUMN IF NOT EXISTS ""IsExpired"" boolean NOT NULL DEFAULT FALSE;
-            ");
-        }
-        catch (Exception ex)
-        {
-            _logger.LogWarning(ex, "Error ensuring Users table: {Message}", ex.Message);
         }
     }
 
