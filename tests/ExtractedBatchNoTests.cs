@@ -23,7 +23,7 @@ public class ExtractedBatchNoTests
         }
     }
 
-    private static async Task<(TestApp App, HttpClient Client)> AppWithProducts()
+    private static async Task<TestApp> AppWithProducts()
     {
         var app = new TestApp();
         var admin = await app.AdminClientAsync();
@@ -31,14 +31,14 @@ public class ExtractedBatchNoTests
         var older = await (await admin.PostAsJsonAsync("/api/products", new { name = "Crocin", batchNo = "CR55", mrp = 20 })).Content.ReadFromJsonAsync<JsonElement>();
         await admin.PostAsJsonAsync("/api/products", new { name = "Crocin Advance", batchNo = "CR55", mrp = 25 });
         await admin.PutAsJsonAsync($"/api/products/{older.GetProperty("id")}", new { name = "Crocin Pain", batchNo = "CR55", mrp = 20 });
-        return (app, app.CreateClient());
+        return app;
     }
 
     [Fact]
     public async Task GetResolvesTheBatchAndTypesTheItemName()
     {
-        var (app, client) = await AppWithProducts();
-        using var _ = app;
+        using var app = await AppWithProducts();
+        var client = app.CreateClient();
         Task<(string?, string)> Get(string query) => Call(() => client.GetAsync($"/extractedbatchNo?{query}"));
 
         Assert.Equal(("Dolo 650", "typed: Dolo 650 | pressed: Enter"), await Get("text=dl123&pressEnter=true"));
@@ -55,8 +55,8 @@ public class ExtractedBatchNoTests
     [Fact]
     public async Task PostResolvesTheBatchFromTheBodyOrQueryAndTypesNothing()
     {
-        var (app, client) = await AppWithProducts();
-        using var _ = app;
+        using var app = await AppWithProducts();
+        var client = app.CreateClient();
 
         foreach (var body in new object[] { new { Text = "DL123" }, new { RawText = "dl123" }, new { BatchNo = "8901030" } })
             Assert.Equal(("Dolo 650", ""), await Call(() => client.PostAsJsonAsync("/api/extractedbatchNo", body)));
@@ -66,8 +66,8 @@ public class ExtractedBatchNoTests
     [Fact]
     public async Task TextIsUnwrappedFromJsonOrQuotesWithItsModeAndKeys()
     {
-        var (app, client) = await AppWithProducts();
-        using var _ = app;
+        using var app = await AppWithProducts();
+        var client = app.CreateClient();
         Task<(string?, string)> Get(string text, string extra = "") => Call(() => client.GetAsync($"/extractedbatchNo?text={Uri.EscapeDataString(text)}{extra}"));
 
         Assert.Equal(("Dolo 650", "typed: Dolo 650"), await Get("{\"batchNo\":\"DL123\",\"pressEnter\":\"yes\"}"));

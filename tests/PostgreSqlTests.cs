@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using MedOCRBackend.Application.DTOs;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.EntityFrameworkCore;
 using Npgsql;
 
 namespace MedOCRBackend.Tests;
@@ -48,7 +49,7 @@ public class PostgreSqlTests
 
         var retailers = await app.CreateClient().GetFromJsonAsync<List<RetailerDto>>("/api/retailer/list");
         Assert.Equal(3, retailers!.Count);
-        Assert.Equal(2, await app.WithDbAsync(db => Microsoft.EntityFrameworkCore.EntityFrameworkQueryableExtensions.CountAsync(db.AutoInputConfigs)));
+        Assert.Equal(2, await app.WithDbAsync(db => db.AutoInputConfigs.CountAsync()));
         var retailer = await (await admin.PostAsJsonAsync("/api/retailer/create", new { name = "PG Pharma", phoneNumber = "9876543210" })).Content.ReadFromJsonAsync<RetailerDto>();
 
         await admin.PostAsJsonAsync("/api/products", new { name = "Dolo 650", batchNo = "DL123", mrp = 30, dosageForm = "Tablet" });

@@ -37,10 +37,10 @@ public class ScanTests
             })
             .Build();
 
-    internal static async Task<(HubConnection Desktop, HubConnection Phone, Channel Alerts)> ConnectAsync(TestApp app, string token)
+    internal static async Task<(HubConnection Desktop, HubConnection Phone, AlertInbox Alerts)> ConnectAsync(TestApp app, string token)
     {
         var desktop = Hub(app, $"clientType=desktop&access_token={token}");
-        var alerts = new Channel();
+        var alerts = new AlertInbox();
         var connected = new TaskCompletionSource<string>();
         desktop.On<string>("Connected", message => connected.TrySetResult(message));
         desktop.On<ScanAlertDto>("ReceiveScanAlert", alerts.Add);
@@ -51,7 +51,7 @@ public class ScanTests
         return (desktop, phone, alerts);
     }
 
-    public class Channel
+    public class AlertInbox
     {
         private readonly System.Threading.Channels.Channel<ScanAlertDto> _alerts = System.Threading.Channels.Channel.CreateUnbounded<ScanAlertDto>();
         public void Add(ScanAlertDto alert) => _alerts.Writer.TryWrite(alert);
@@ -275,7 +275,7 @@ public class ScanTests
         }
         Assert.Equal((true, false), await Flags("OLD1", null));
         Assert.Equal((false, false), await Flags("OLD1", MonthFromNow(12)));
-        Assert.Equal((false, true), await Flags("NONE1", DateTime.UtcNow.AddMonths(2).ToString("MMMyy").ToUpperInvariant()));
+        Assert.Equal((false, true), await Flags("NONE1", DateTime.UtcNow.AddMonths(1).ToString("MMMyy", System.Globalization.CultureInfo.InvariantCulture).ToUpperInvariant()));
         Assert.Equal((true, false), await Flags("NONE1", "03-2021"));
         Assert.Equal((false, false), await Flags("NONE1", "Scanning..."));
     }
