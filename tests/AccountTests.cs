@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using MedOCRBackend.Application.Common.Interfaces;
+using MedOCRBackend.Application.DTOs;
+using MedOCRBackend.Application.Services;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -78,9 +80,15 @@ public class AccountTests
         var login = await app.CreateClient().PostAsJsonAsync("/api/auth/login", new { email = "ravi@shop.com", password = "pw2" });
         Assert.Equal("Pharmacist", (await login.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("role").GetString());
 
+        var raviId = await app.WithDbAsync(db => db.Users.Where(u => u.Username == "ravi").Select(u => u.Id).SingleAsync());
+        using (var scope = app.Services.CreateScope())
+        {
+            await scope.ServiceProvider.GetRequiredService<IScanService>().ConfirmAndLogScanAsync(new ConfirmScanPayloadDto { BatchNo = "X1", ScannedByUserId = raviId });
+        }
+
         var staff = await admin.GetFromJsonAsync<JsonElement>("/api/auth/staff");
-        Assert.Equal(new[] { "admin", "ravi" }, staff.EnumerateArray().Select(s => s.GetProperty("username").GetString()).Order());
-        Assert.All(staff.EnumerateArray(), s => Assert.Equal(0, s.GetProperty("totalScans").GetInt32()));
+        var counts = staff.EnumerateArray().Select(s => (s.GetProperty("username").GetString(), s.GetProperty("totalScans").GetInt32(), s.GetProperty("scansToday").GetInt32()));
+        Assert.Equal(new[] { ("admin", 0, 0), ("ravi", 1, 1) }, counts.Order());
     }
 
     [Fact]

@@ -64,7 +64,7 @@ public class ScanTests
         using var app = new TestApp();
         var admin = await app.AdminClientAsync();
         await AddProduct(admin, new { name = "Exact", batchNo = "AB1234X", mrp = 10 });
-        await AddProduct(admin, new { name = "Ocr", batchNo = "0812Q", mrp = 10 });
+        await AddProduct(admin, new { name = "Ocr", batchNo = "08I2Q", mrp = 10 });
         await AddProduct(admin, new { name = "OneEdit", batchNo = "LX5567", mrp = 10 });
         await AddProduct(admin, new { name = "Long", batchNo = "KT99887766", mrp = 10 });
         await AddProduct(admin, new { name = "April", batchNo = "MULTI1", mfgDate = "04/2024", mrp = 10 });
