@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 
@@ -23,22 +24,22 @@ public class ExtractedBatchNoTests
         }
     }
 
-    private static async Task<TestApp> AppWithProducts()
+    /// <summary>Adds the products and returns the admin's client.</summary>
+    private static async Task<HttpClient> AddProducts(TestApp app)
     {
-        var app = new TestApp();
         var admin = await app.AdminClientAsync();
         await admin.PostAsJsonAsync("/api/products", new { name = "Dolo 650", batchNo = "DL123", mrp = 30, barcode = "8901030" });
         var older = await (await admin.PostAsJsonAsync("/api/products", new { name = "Crocin", batchNo = "CR55", mrp = 20 })).Content.ReadFromJsonAsync<JsonElement>();
         await admin.PostAsJsonAsync("/api/products", new { name = "Crocin Advance", batchNo = "CR55", mrp = 25 });
         await admin.PutAsJsonAsync($"/api/products/{older.GetProperty("id")}", new { name = "Crocin Pain", batchNo = "CR55", mrp = 20 });
-        return app;
+        return admin;
     }
 
     [Fact]
     public async Task GetResolvesTheBatchAndTypesTheItemName()
     {
-        using var app = await AppWithProducts();
-        var client = app.CreateClient();
+        using var app = new TestApp();
+        var client = await AddProducts(app);
         Task<(string?, string)> Get(string query) => Call(() => client.GetAsync($"/extractedbatchNo?{query}"));
 
         Assert.Equal(("Dolo 650", "typed: Dolo 650 | pressed: Enter"), await Get("text=dl123&pressEnter=true"));
@@ -50,12 +51,14 @@ public class ExtractedBatchNoTests
         Assert.Equal(("Dolo 650", "pressed: Ctrl+V | pasted: Dolo 650 | pressed: Enter"), await Get($"text={json}"));
         Assert.Equal(("Dolo 650", "typed: Dolo 650"), await Get($"text={Uri.EscapeDataString("\"DL123\"")}"));
         Assert.Equal(("", ""), await Get("text=%20"));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().GetAsync("/extractedbatchNo?text=dl123&pressEnter=true")).StatusCode);
     }
 
     [Fact]
     public async Task PostResolvesTheBatchFromTheBodyOrQueryAndTypesNothing()
     {
-        using var app = await AppWithProducts();
+        using var app = new TestApp();
+        await AddProducts(app);
         var client = app.CreateClient();
 
         foreach (var body in new object[] { new { Text = "DL123" }, new { RawText = "dl123" }, new { BatchNo = "8901030" } })
@@ -66,8 +69,8 @@ public class ExtractedBatchNoTests
     [Fact]
     public async Task TextIsUnwrappedFromJsonOrQuotesWithItsModeAndKeys()
     {
-        using var app = await AppWithProducts();
-        var client = app.CreateClient();
+        using var app = new TestApp();
+        var client = await AddProducts(app);
         Task<(string?, string)> Get(string text, string extra = "") => Call(() => client.GetAsync($"/extractedbatchNo?text={Uri.EscapeDataString(text)}{extra}"));
 
         Assert.Equal(("Dolo 650", "typed: Dolo 650"), await Get("{\"batchNo\":\"DL123\",\"pressEnter\":\"yes\"}"));

@@ -14,7 +14,7 @@ namespace MedOCRBackend.API.Controllers
     [ApiController]
     [Route("extractedbatchNo")]
     [Route("api/extractedbatchNo")]
-    [AllowAnonymous]
+    [Authorize]
     public class ExtractedBatchNoController : ControllerBase
     {
         private readonly IWindowsInputService _windowsInputService;
@@ -32,6 +32,7 @@ namespace MedOCRBackend.API.Controllers
         }
 
         [HttpPost]
+        [AllowAnonymous]
         [Produces("application/json")]
         [ProducesResponseType(typeof(object), 200)]
         public async Task<IActionResult> ReceiveExtractedBatchNo(
