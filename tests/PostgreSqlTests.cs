@@ -79,7 +79,8 @@ public class PostgreSqlTests
                 ""MfgDate"" text, ""ExpDate"" text, ""Mrp"" numeric, ""StockQty"" integer NOT NULL, ""RackLocation"" text);
             CREATE TABLE ""ScanLogs"" (
                 ""Id"" uuid PRIMARY KEY, ""BatchNo"" text NOT NULL, ""MfgDate"" text, ""ExpDate"" text,
-                ""ScannedMrp"" numeric, ""MatchedProductId"" uuid, ""MatchType"" integer NOT NULL);");
+                ""ScannedMrp"" numeric, ""MatchedProductId"" uuid, ""MatchType"" integer NOT NULL);
+            CREATE TABLE ""InvoiceItems"" (""Id"" uuid PRIMARY KEY);");
         using var app = new TestApp(database);
         var client = app.CreateClient();
 
@@ -91,5 +92,11 @@ public class PostgreSqlTests
         Assert.Equal(HttpStatusCode.Created, (await admin.PostAsJsonAsync("/api/products", new { name = "Dolo 650", batchNo = "DL123", mrp = 30, composition = "Paracetamol" })).StatusCode);
         var products = await admin.GetFromJsonAsync<PagedResult<ProductDto>>("/api/products");
         Assert.Equal("Paracetamol", Assert.Single(products!.Items).Composition);
+
+        await using var connection = new NpgsqlConnection(database);
+        await connection.OpenAsync();
+        var discounts = new NpgsqlCommand(@"SELECT count(*) FROM information_schema.columns
+            WHERE table_name = 'InvoiceItems' AND column_name IN ('Discount', 'DiscountAmount')", connection);
+        Assert.Equal(2L, await discounts.ExecuteScalarAsync());
     }
 }

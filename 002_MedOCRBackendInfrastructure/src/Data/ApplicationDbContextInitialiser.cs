@@ -179,6 +179,8 @@ public class ApplicationDbContextInitialiser
                 ALTER TABLE ""Products"" ADD COLUMN IF NOT EXISTS ""Discount"" numeric(10,2) DEFAULT 0.0;
                 ALTER TABLE ""Products"" ADD COLUMN IF NOT EXISTS ""Barcode"" text;
                 ALTER TABLE ""Products"" ADD COLUMN IF NOT EXISTS ""StorageInstructions"" text;
+                ALTER TABLE IF EXISTS ""InvoiceItems"" ADD COLUMN IF NOT EXISTS ""Discount"" numeric(18,2) DEFAULT 0.0;
+                ALTER TABLE IF EXISTS ""InvoiceItems"" ADD COLUMN IF NOT EXISTS ""DiscountAmount"" numeric(18,2) DEFAULT 0.0;
 
                 CREATE TABLE IF NOT EXISTS ""AutoInputConfigs"" (
                     ""Id"" uuid PRIMARY KEY,
