@@ -212,6 +212,14 @@ public class ScanTests
         Assert.Equal((productId, "Dolo 650", 90m), (log.MatchedProductId, log.ProductName, log.TotalAmount));
         Assert.Equal(3, await app.WithDbAsync(db => db.Products.Select(p => p.StockQty).SingleAsync()));
 
+        // Resolving again takes no second unit; moving the scan gives the first product its unit back.
+        var otherId = await AddProduct(admin, new { name = "Crocin", batchNo = "CR55", mrp = 20, stockQty = 4 });
+        Task<int> Stock(Guid id) => app.WithDbAsync(db => db.Products.Where(p => p.Id == id).Select(p => p.StockQty).SingleAsync());
+        await admin.PostAsync($"/api/scans/{scan.ScanId}/resolve?productId={productId}", null);
+        Assert.Equal(3, await Stock(productId));
+        await admin.PostAsync($"/api/scans/{scan.ScanId}/resolve?productId={otherId}", null);
+        Assert.Equal((4, 3), (await Stock(productId), await Stock(otherId)));
+
         Assert.Equal(HttpStatusCode.NotFound, (await admin.PostAsync($"/api/scans/{Guid.NewGuid()}/resolve?productId={productId}", null)).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.PostAsync($"/api/scans/{scan.ScanId}/resolve?productId={Guid.NewGuid()}", null)).StatusCode);
         await desktop.DisposeAsync();
@@ -234,6 +242,8 @@ public class ScanTests
         var linked = await Update(new { batchNo = " dl-123 ", mfgDate = "APR26", expDate = "31122026", scannedMrp = 30 });
         Assert.Equal(("04/2026", "12/2026", "EXACT_BATCH", productId, 60m), (linked.MfgDate, linked.ExpDate, linked.MatchType, linked.MatchedProduct!.Id, linked.TotalAmount));
         Assert.Equal(linked.ScanId, (await alerts.Next()).ScanId);
+        var dayFirst = await Update(new { batchNo = "DL123", mfgDate = "05/12/25", expDate = "31/12/26" });
+        Assert.Equal(("12/2025", "12/2026"), (dayFirst.MfgDate, dayFirst.ExpDate));
 
         var ambiguous = await Update(new { batchNo = "TW1", quantity = 4 });
         Assert.Equal((2, 4.0, 0m), (ambiguous.MatchedProducts.Count, ambiguous.Quantity, ambiguous.TotalAmount));
@@ -277,6 +287,7 @@ public class ScanTests
         Assert.Equal((false, false), await Flags("OLD1", MonthFromNow(12)));
         Assert.Equal((false, true), await Flags("NONE1", DateTime.UtcNow.AddMonths(1).ToString("MMMyy", System.Globalization.CultureInfo.InvariantCulture).ToUpperInvariant()));
         Assert.Equal((true, false), await Flags("NONE1", "03-2021"));
+        Assert.Equal((false, true), await Flags("NONE1", $"EXP 28/{DateTime.UtcNow.AddMonths(1):MM/yy}"));
         Assert.Equal((false, false), await Flags("NONE1", "Scanning..."));
     }
 }

@@ -56,10 +56,10 @@ public class ScanHub : Hub
                 lock (connections)
                 {
                     connections.Remove(Context.ConnectionId);
-                }
-                if (connections.Count == 0)
-                {
-                    _activeDesktopUsers.TryRemove(username, out _);
+                    if (connections.Count == 0)
+                    {
+                        _activeDesktopUsers.TryRemove(username, out _);
+                    }
                 }
             }
             

@@ -177,8 +177,7 @@ namespace MedOCRBackend.Application.Services
             if (System.Text.RegularExpressions.Regex.IsMatch(s, @"^[0-9]+$"))
             {
                 // An all-digit date is split by length. For example, "31122026" becomes
-                // "31/12/2026". The loop then takes 2026 as the year, rejects 31 as a month, and
-                // takes 12, giving "12/2026".
+                // "31/12/2026", whose day is dropped below, giving "12/2026".
                 if (s.Length == 4) s = s.Insert(2, "/"); // MMYY
                 else if (s.Length == 6) s = s.Insert(2, "/"); // MMYYYY
                 else if (s.Length == 8) s = s.Insert(2, "/").Insert(5, "/"); // DDMMYYYY
@@ -188,6 +187,8 @@ namespace MedOCRBackend.Application.Services
             // "04-2026" and "04.2026" both end as "04/2026".
             s = System.Text.RegularExpressions.Regex.Replace(s, @"[\s\.\-,:]+", "/");
             string[] parts = s.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            // A day/month/year date drops its day, so "05/12/2026" and "31/12/26" give 12/2026.
+            if (parts.Length >= 3 && parts[0].Length <= 2 && parts[0].All(char.IsDigit)) parts = parts[1..];
 
             // A single token such as "2026" or "APR" gives no month/year pair, so it returns null.
             if (parts.Length < 2)
@@ -200,15 +201,15 @@ namespace MedOCRBackend.Application.Services
             {
                 if (extractedYear == null)
                 {
-                    // Year detection: a 4-digit value in 2000–2100, or, when no part has 4 digits, a
-                    // 2-digit value above 12 (so the day of "31/12/2026" is not taken as a year).
-                    // Values 01–12 are left for the month check, so "04/26" gives 04/2026.
+                    // Year detection: a 4-digit value in 2000–2100, or a 2-digit value above 12 that
+                    // ends a date of three or more parts (so the day of "EXP 31/12/26" is not taken
+                    // as a year). Values 01–12 are left for the month check, so "04/26" gives 04/2026.
                     if (part.Length == 4 && int.TryParse(part, out int yFull) && yFull >= 2000 && yFull <= 2100)
                     {
                         extractedYear = part;
                         continue;
                     }
-                    else if (part.Length == 2 && int.TryParse(part, out int yShort) && yShort > 12 && yShort <= 99 && !parts.Any(p => p.Length == 4))
+                    else if (part.Length == 2 && int.TryParse(part, out int yShort) && yShort > 12 && yShort <= 99 && (parts.Length < 3 || part == parts[^1]))
                     {
                         extractedYear = "20" + part;
                         continue;
@@ -807,15 +808,21 @@ namespace MedOCRBackend.Application.Services
         /// </summary>
         public async Task<ScanAlertDto?> ResolveScanAsync(Guid scanId, Guid productId)
         {
-            var scanLog = await _db.ScanLogs.FirstOrDefaultAsync(l => l.Id == scanId);
+            var scanLog = await _db.ScanLogs.Include(l => l.Retailer).FirstOrDefaultAsync(l => l.Id == scanId);
             if (scanLog == null) return null;
 
             var product = await _db.Products.FirstOrDefaultAsync(p => p.Id == productId);
             if (product == null) return null;
 
-            // Auto-decrement stock (Deduct 1 unit from stock)
-            product.StockQty = Math.Max(0, product.StockQty - 1);
-            product.UpdatedAt = DateTime.UtcNow;
+            // Auto-decrement stock (Deduct 1 unit from stock) once per scan. A scan moved from
+            // another product gives that product its unit back.
+            if (scanLog.MatchedProductId != product.Id)
+            {
+                var previous = await _db.Products.FirstOrDefaultAsync(p => p.Id == scanLog.MatchedProductId);
+                if (previous != null) previous.StockQty += 1;
+                product.StockQty = Math.Max(0, product.StockQty - 1);
+                product.UpdatedAt = DateTime.UtcNow;
+            }
 
             scanLog.MatchedProductId = product.Id;
             scanLog.ProductName = product.Name;
@@ -877,6 +884,8 @@ namespace MedOCRBackend.Application.Services
                 ScannedByUserId = scanLog.ScannedByUserId,
                 ScannedByUsername = resolvedUsername,
                 UserName = resolvedUsername,
+                RetailerId = scanLog.RetailerId,
+                RetailerName = scanLog.Retailer?.Name,
                 Quantity = scanLog.Quantity,
                 TotalAmount = scanLog.TotalAmount
             };
