@@ -1,5 +1,5 @@
 // Stand-in for the Windows keyboard and clipboard, which these machines lack. Off Windows the
-// Infrastructure project compiles this file in place of src/Services/WindowsInput.cs; it prints
+// Infrastructure project compiles this file in place of Services/WindowsInput.cs; it prints
 // what the focused window would receive: each text typed, each text pasted and each key pressed.
 namespace MedOCRBackend.Infrastructure.Services;
 
