@@ -88,7 +88,7 @@ public class ScanHub : Hub
         // Add user metadata to the scan payload
         if (Context.User?.Identity?.IsAuthenticated == true)
         {
-            var userIdStr = Context.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+            var userIdStr = Context.User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
             if (Guid.TryParse(userIdStr, out var userId))
             {
                 payload.ScannedByUserId = userId;
@@ -122,18 +122,18 @@ public class ScanHub : Hub
             throw new HubException($"User '{username}' is not logged in on the desktop app. Please log in with the same account on the desktop app first.");
         }
 
-        Guid? userIdFinal = null;
+        Guid? scannedByUserId = null;
         if (Context.User?.Identity?.IsAuthenticated == true)
         {
-            var userIdStr = Context.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
-            if (Guid.TryParse(userIdStr, out var by))
+            var userIdStr = Context.User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
+            if (Guid.TryParse(userIdStr, out var userId))
             {
-                userIdFinal = by;
+                scannedByUserId = userId;
             }
         }
 
         // Create a resolved scan log
-        return await _scanService.CreateResolvedScanLogAsync(payload, selectedProductId, userIdFinal, username);
+        return await _scanService.CreateResolvedScanLogAsync(payload, selectedProductId, scannedByUserId, username);
     }
 
     // Update scan quantity after minicalculator
