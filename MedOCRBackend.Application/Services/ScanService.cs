@@ -349,7 +349,7 @@ namespace MedOCRBackend.Application.Services
         /// </summary>
         public async Task<MatchResultDto> MatchProductAsync(ScanPayloadDto payload)
         {
-            var matchedProducts = new List<Domain.Entities.Product>();
+            var matchedProducts = new List<Product>();
             MatchType matchType = MatchType.NO_MATCH;
 
             string batchRaw = payload.BatchNo?.Trim() ?? string.Empty;
@@ -419,7 +419,7 @@ namespace MedOCRBackend.Application.Services
                     matchType = MatchType.EXACT_BATCH;
                     Console.WriteLine($"✅ [MATCH SUCCESS] OCR Canonical Match Found! ({matchedProducts.Count} product(s))");
                 }
-                // Step 4: Edit distance fuzzy match (1 error allowed)
+                // Edit distance fuzzy match (1 error allowed)
                 else if (batchNorm.Length >= 4)
                 {
                     var levenshteinMatches = fuzzyCandidates
@@ -461,7 +461,7 @@ namespace MedOCRBackend.Application.Services
                     }
                 }
 
-                var combinedFallback = new List<Domain.Entities.Product>();
+                var combinedFallback = new List<Product>();
                 foreach (var chunk in chunks.Take(8))
                 {
                     var chunkMatches = await _db.Products.AsNoTracking()
@@ -485,11 +485,10 @@ namespace MedOCRBackend.Application.Services
                     // When no fragment hits, falls back to an unordered sample of up to 100
                     // products with long enough batch numbers. The longest-common-substring filter
                     // below then decides.
-                    var candidates = await _db.Products.AsNoTracking()
+                    combinedFallback = await _db.Products.AsNoTracking()
                         .Where(p => p.BatchNo != null && p.BatchNo.Length >= minChunkLen)
                         .Take(100)
                         .ToListAsync();
-                    combinedFallback = candidates;
                 }
 
                 var consecutiveFuzzyMatches = combinedFallback
@@ -539,7 +538,7 @@ namespace MedOCRBackend.Application.Services
                 Console.WriteLine($"❌ [FINAL RESULT] NO MATCH FOUND for Batch '{batchRaw}' in Inventory DB.");
             }
 
-            // Every successful tier reports ExactBatch, so MatchType does not tell the caller
+            // Every successful tier reports EXACT_BATCH, so MatchType does not tell the caller
             // which tier produced the result.
             return new MatchResultDto
             {
@@ -562,7 +561,7 @@ namespace MedOCRBackend.Application.Services
             List<ProductDto> matchedProductDtos = new();
 
             // An explicit product id skips matching entirely. An unknown id yields a log with no
-            // product and NoMatch.
+            // product and NO_MATCH.
             if (payload.ProductId != Guid.Empty)
             {
                 var p = await _db.Products.FirstOrDefaultAsync(x => x.Id == payload.ProductId);
@@ -574,7 +573,7 @@ namespace MedOCRBackend.Application.Services
             }
             else
             {
-                var matchRes = await this.MatchProductAsync(new ScanPayloadDto
+                var matchRes = await MatchProductAsync(new ScanPayloadDto
                 {
                     BatchNo = payload.BatchNo,
                     MfgDate = payload.MfgDate,
@@ -688,7 +687,7 @@ namespace MedOCRBackend.Application.Services
             ProductDto? product = null;
             MatchType resolvedMatchType = MatchType.NO_MATCH;
 
-            // Guid.Empty is treated as no selection, which produces an unlinked NoMatch log.
+            // Guid.Empty is treated as no selection, which produces an unlinked NO_MATCH log.
             if (selectedProductId.HasValue && selectedProductId.Value != Guid.Empty)
             {
                 var p = await _db.Products.FirstOrDefaultAsync(x => x.Id == selectedProductId.Value);
@@ -714,7 +713,7 @@ namespace MedOCRBackend.Application.Services
                     }
                     else
                     {
-                        // A product the user chose is recorded as ExactBatch even when nothing on
+                        // A product the user chose is recorded as EXACT_BATCH even when nothing on
                         // the label agrees.
                         resolvedMatchType = MatchType.EXACT_BATCH; // Confirmed by user selection
                     }
@@ -931,7 +930,7 @@ namespace MedOCRBackend.Application.Services
             {
                 var searchLower = search.Trim().ToLower();
                 // The term is checked as a substring of each keyword. For example, "exact" or "ex"
-                // also selects ExactBatch logs, and "no" selects NoMatch logs, in addition to the
+                // also selects EXACT_BATCH logs, and "no" selects NO_MATCH logs, in addition to the
                 // text matches.
                 bool checkExact = "exact_batch".Contains(searchLower) || "exact".Contains(searchLower);
                 bool checkDate = "date_match".Contains(searchLower) || "date".Contains(searchLower);
@@ -968,7 +967,7 @@ namespace MedOCRBackend.Application.Services
                     ? (l.ScannedByUser?.Username ?? l.ScannedByUser?.FullName) 
                     : l.ScannedByUsername;
 
-                var dto = new ScanAlertDto
+                return new ScanAlertDto
                 {
                     ScanId = l.Id,
                     BatchNo = l.BatchNo,
@@ -1006,7 +1005,6 @@ namespace MedOCRBackend.Application.Services
                         StorageInstructions = l.ProductStorageInstructions
                     }
                 };
-                return dto;
             }).ToList();
 
             // Expiry and MRP flags are derived on each read, so they reflect the current date
@@ -1092,7 +1090,7 @@ namespace MedOCRBackend.Application.Services
                     ? (l.ScannedByUser?.Username ?? l.ScannedByUser?.FullName) 
                     : l.ScannedByUsername;
 
-                var dto = new ScanAlertDto
+                return new ScanAlertDto
                 {
                     ScanId = l.Id,
                     BatchNo = l.BatchNo,
@@ -1130,7 +1128,6 @@ namespace MedOCRBackend.Application.Services
                         StorageInstructions = l.ProductStorageInstructions
                     }
                 };
-                return dto;
             }).ToList();
 
             foreach (var dto in items)
@@ -1160,7 +1157,7 @@ namespace MedOCRBackend.Application.Services
 
             // Matching runs on the already normalized dates just stored, so MFG refinement
             // compares normalized forms.
-            var matchRes = await this.MatchProductAsync(new ScanPayloadDto
+            var matchRes = await MatchProductAsync(new ScanPayloadDto
             {
                 BatchNo = scanLog.BatchNo,
                 MfgDate = scanLog.MfgDate,
