@@ -58,34 +58,30 @@ namespace MedOCRBackend.API.Controllers
                 string batchQuery = pureText.Trim();
                 
                 // Try exact match on BatchNo first (case-insensitive)
-                var exactProduct = await _db.Products
+                var product = await _db.Products
                     .AsNoTracking()
                     .Where(p => p.BatchNo.ToLower() == batchQuery.ToLower())
                     .OrderByDescending(p => p.UpdatedAt)
                     .FirstOrDefaultAsync();
 
-                var product = exactProduct;
-
                 if (product == null)
                 {
                     // Try StartsWith match (case-insensitive)
-                    var prefixProduct = await _db.Products
+                    product = await _db.Products
                         .AsNoTracking()
                         .Where(p => p.BatchNo.ToLower().StartsWith(batchQuery.ToLower()))
                         .OrderByDescending(p => p.UpdatedAt)
                         .FirstOrDefaultAsync();
-                    product = prefixProduct;
                 }
 
                 if (product == null)
                 {
                     // Try matching exact barcode (case-insensitive)
-                    var barcodeProduct = await _db.Products
+                    product = await _db.Products
                         .AsNoTracking()
                         .Where(p => p.Barcode != null && p.Barcode.ToLower() == batchQuery.ToLower())
                         .OrderByDescending(p => p.UpdatedAt)
                         .FirstOrDefaultAsync();
-                    product = barcodeProduct;
                 }
 
                 if (product != null && !string.IsNullOrWhiteSpace(product.Name))
@@ -132,32 +128,28 @@ namespace MedOCRBackend.API.Controllers
             {
                 string batchQuery = pureText.Trim();
                 
-                var exactProduct = await _db.Products
+                var product = await _db.Products
                     .AsNoTracking()
                     .Where(p => p.BatchNo.ToLower() == batchQuery.ToLower())
                     .OrderByDescending(p => p.UpdatedAt)
                     .FirstOrDefaultAsync();
 
-                var product = exactProduct;
-
                 if (product == null)
                 {
-                    var prefixProduct = await _db.Products
+                    product = await _db.Products
                         .AsNoTracking()
                         .Where(p => p.BatchNo.ToLower().StartsWith(batchQuery.ToLower()))
                         .OrderByDescending(p => p.UpdatedAt)
                         .FirstOrDefaultAsync();
-                    product = prefixProduct;
                 }
 
                 if (product == null)
                 {
-                    var barcodeProduct = await _db.Products
+                    product = await _db.Products
                         .AsNoTracking()
                         .Where(p => p.Barcode != null && p.Barcode.ToLower() == batchQuery.ToLower())
                         .OrderByDescending(p => p.UpdatedAt)
                         .FirstOrDefaultAsync();
-                    product = barcodeProduct;
                 }
 
                 if (product != null && !string.IsNullOrWhiteSpace(product.Name))
