@@ -197,12 +197,12 @@ public class ProductService : IProductService
         // product only when all three match; the same name and batch at a different MRP becomes a
         // new product.
         var dbProductsMap = new Dictionary<(string Name, string Batch, decimal? Mrp), Product>();
-        foreach (var db in matchedDbProducts)
+        foreach (var dbProduct in matchedDbProducts)
         {
-            var key = (db.Name.Trim().ToLowerInvariant(), (db.BatchNo ?? string.Empty).Trim().ToLowerInvariant(), db.Mrp);
+            var key = (dbProduct.Name.Trim().ToLowerInvariant(), (dbProduct.BatchNo ?? string.Empty).Trim().ToLowerInvariant(), dbProduct.Mrp);
             // TryAdd keeps the first product loaded for a key, so when several stored rows share
             // one key, imported stock goes to that first one only.
-            dbProductsMap.TryAdd(key, db);
+            dbProductsMap.TryAdd(key, dbProduct);
         }
 
         int rowIndex = 0;

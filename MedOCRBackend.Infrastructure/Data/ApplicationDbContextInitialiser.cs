@@ -216,7 +216,7 @@ public class ApplicationDbContextInitialiser
     /// </summary>
     private async Task ApplySqliteSchemaAsync()
     {
-        string[] scanlogAlters = new[]
+        string[] columnAlters = new[]
         {
             "ALTER TABLE \"ScanLogs\" ADD COLUMN \"ProductName\" TEXT;",
             "ALTER TABLE \"ScanLogs\" ADD COLUMN \"Brand\" TEXT;",
@@ -268,7 +268,7 @@ public class ApplicationDbContextInitialiser
         // statement and the error raised for an existing column is swallowed. One statement per
         // call keeps a single failure from stopping the rest; catching everything also hides
         // failures other than a duplicate column.
-        foreach (var stmt in scanlogAlters)
+        foreach (var stmt in columnAlters)
         {
             try
             {
