@@ -441,7 +441,7 @@ public class ApplicationDbContextInitialiser
 
     /// <summary>
     /// As with retailers, configs are seeded only into an empty table. Exactly one seeded config
-    /// has IsDefault set, and the shown code enforces no uniqueness on that flag.
+    /// has IsDefault set, and nothing enforces uniqueness on that flag.
     /// </summary>
     private async Task SeedAutoInputConfigsAsync()
     {
